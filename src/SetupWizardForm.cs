@@ -356,7 +356,7 @@ namespace LoomDB.Installer
                     btnNext.Enabled = false;
 
                     // PerformInstall only starts a timer and returns. The timer's final tick moves
-                    // the wizard to step 4.
+                    // the wizard to step 4, or back to step 2 when the install fails.
                     PerformInstall();
                     break;
 
@@ -420,7 +420,9 @@ namespace LoomDB.Installer
 
                         // Add to User PATH variable
                         string currentPath = Environment.GetEnvironmentVariable("Path", EnvironmentVariableTarget.User) ?? "";
-                        if (!currentPath.Contains(installDir))
+                        // Each entry is compared whole and without regard to case, as Windows
+                        // reads the Path.
+                        if (!Array.Exists(currentPath.Split(';'), entry => string.Equals(entry, installDir, StringComparison.OrdinalIgnoreCase)))
                         {
                             // When the user Path is unset or empty, the folder becomes the whole
                             // value, so the result never starts with a separator.
@@ -439,21 +441,26 @@ namespace LoomDB.Installer
                                 psi.CreateNoWindow = true;
                                 psi.UseShellExecute = false;
                                 // The service install is started without waiting for it to finish.
-                                // Its failure is swallowed, so the rest of the install and the
-                                // completion page still follow.
+                                // A failure to start it is shown, and the rest of the install and
+                                // the completion page still follow.
                                 Process.Start(psi);
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                MessageBox.Show("The LoomDB service could not be registered: " + ex.Message, "Notice", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            }
                         }
                     }
                     catch (Exception ex)
                     {
-                        // Any failure in extraction or Path setup only shows a notice. Execution
-                        // always falls through to the completion step below.
-                        MessageBox.Show("Installation note: " + ex.Message, "Notice", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        // A failure in extraction or Path setup is shown as an error, and the
+                        // wizard goes back to the location page so another folder can be tried.
+                        MessageBox.Show("Installation failed: " + ex.Message, "Setup Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        ShowStep(2);
+                        return;
                     }
 
-                    // This runs whether or not the try block succeeded.
+                    // This runs only when the try block succeeded.
                     progressBar.Value = 100;
                     lblStatus.Text = "Installation finished successfully.";
                     ShowStep(4);

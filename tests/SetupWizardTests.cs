@@ -64,7 +64,7 @@ namespace LoomDB.Installer.Tests
             string dir = Path.Combine(NewTempFolder(), "Loom DB");
             using (SetupWizardForm form = Open())
             {
-                Install(form, dir, true);
+                Install(form, dir, true, "Finish");
             }
 
             string built = Path.Combine(StubFolder(), "bin", Configuration(), "net48", "loom.exe");
@@ -74,16 +74,17 @@ namespace LoomDB.Installer.Tests
         }
 
         [Fact]
-        public void InstallIntoAFolderThatCannotBeMadeShowsANoticeAndCompletes()
+        public void InstallIntoAFolderThatCannotBeMadeShowsTheErrorAndReturnsToTheLocation()
         {
             string temp = NewTempFolder();
             string file = Path.Combine(temp, "file");
             File.WriteAllText(file, "");
             using (SetupWizardForm form = Open())
             {
-                Func<bool> noticed = CloseBoxWhenShown("Notice");
-                Install(form, Path.Combine(file, "LoomDB"), true);
-                Assert.True(noticed());
+                Func<bool> failed = CloseBoxWhenShown("Setup Error");
+                Install(form, Path.Combine(file, "LoomDB"), true, "Install");
+                Assert.True(failed());
+                Assert.NotNull(Find<Label>(form, "Choose Install Location"));
             }
 
             Assert.Equal(new[] { file }, Directory.GetFileSystemEntries(temp));
@@ -94,7 +95,7 @@ namespace LoomDB.Installer.Tests
         {
             string dir = Path.Combine(NewTempFolder(), "Loom DB");
             SetupWizardForm form = Open();
-            Install(form, dir, false);
+            Install(form, dir, false, "Finish");
 
             Click(form, "Finish");
 
@@ -110,15 +111,18 @@ namespace LoomDB.Installer.Tests
             return form;
         }
 
-        /// <summary>Next, Next, the folder and the service box set, Install, then waits for Finish.</summary>
-        private static void Install(SetupWizardForm form, string dir, bool service)
+        /// <summary>
+        /// Next, Next, the folder and the service box set, Install, then waits for the button that
+        /// the next page shows.
+        /// </summary>
+        private static void Install(SetupWizardForm form, string dir, bool service, string then)
         {
             Click(form, "Next >");
             Click(form, "Next >");
             Find<TextBox>(form, null).Text = dir;
             Find<CheckBox>(form, "Register LoomDB as automatic Windows Background Service (Port 8484)").Checked = service;
             Click(form, "Install");
-            Assert.True(PumpUntil(() => Find<Button>(form, "Finish") != null));
+            Assert.True(PumpUntil(() => Find<Button>(form, then) != null));
         }
 
         private static void Click(Control root, string text)
@@ -142,8 +146,8 @@ namespace LoomDB.Installer.Tests
         }
 
         /// <summary>
-        /// Starts a timer that closes the message box with this caption once it shows; the result
-        /// tells whether it showed.
+        /// Starts a timer that closes the first message box once it shows; the result tells whether
+        /// it showed with this caption.
         /// </summary>
         private static Func<bool> CloseBoxWhenShown(string caption)
         {
@@ -152,10 +156,10 @@ namespace LoomDB.Installer.Tests
             timer.Interval = 50;
             timer.Tick += delegate
             {
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == caption);
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
                 if (box != null)
                 {
-                    shown = true;
+                    shown = box.Text == caption;
                     timer.Stop();
                     box.Close();
                 }
