@@ -377,15 +377,15 @@ namespace LoomDB.Installer
         private void PerformInstall()
         {
             // Start simulated progress under custom timer to simulate smooth beautiful installation
-            Timer t = new Timer();
-            t.Interval = 350;
+            Timer timer = new Timer();
+            timer.Interval = 350;
             int progress = 20;
 
             // Progress starts at 20 and grows by 25 on each tick, giving 45, then 70, then 95. The
             // third tick, about 1.05 s after start, passes 90 and runs the real install. The
             // status texts are keyed to the exact values 45 and 70, so changing the start or the
             // step means changing those checks too.
-            t.Tick += delegate(object s, EventArgs e)
+            timer.Tick += delegate(object s, EventArgs e)
             {
                 progress += 25;
                 if (progress <= 90)
@@ -400,8 +400,8 @@ namespace LoomDB.Installer
                 {
                     // The timer is stopped and disposed before any file work. The MessageBox below
                     // pumps messages, and a running timer could tick again and repeat the install.
-                    t.Stop();
-                    t.Dispose();
+                    timer.Stop();
+                    timer.Dispose();
 
                     try
                     {
@@ -466,7 +466,7 @@ namespace LoomDB.Installer
                     ShowStep(4);
                 }
             };
-            t.Start();
+            timer.Start();
         }
 
         /// <summary>
