@@ -476,8 +476,7 @@ namespace LoomDB.Installer
         private void ExtractResource(string resourceName, string outputPath)
         {
             Assembly asm = Assembly.GetExecutingAssembly();
-            string[] names = asm.GetManifestResourceNames();
-            foreach (string name in names)
+            foreach (string name in asm.GetManifestResourceNames())
             {
                 // Manifest resource names carry a namespace prefix, so a suffix match is used. The
                 // first matching name wins and the method returns.
