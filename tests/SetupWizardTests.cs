@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using LoomDB.Installer;
 using Xunit;
 
 namespace LoomDB.Installer.Tests
